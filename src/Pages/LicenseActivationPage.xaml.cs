@@ -7,7 +7,7 @@ namespace Pelnetra.Calculators.Maui.Pages;
 public partial class LicenseActivationPage : ContentPage
 {
     private readonly LicenseManager _licenseManager;
-    private const string ApiBaseUrl = "https://license-api.example";
+    private static readonly string ApiBaseUrl = Environment.GetEnvironmentVariable("PELNETRA_LICENSE_API_URL") ?? "https://license-api.example";
 
     public LicenseActivationPage(LicenseManager licenseManager)
     {
