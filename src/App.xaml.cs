@@ -23,17 +23,20 @@ namespace Pelnetra.Calculators.Maui
             {
                 await _licenseManager.InitializeAsync();
                 
-                // Check if welcome page is needed
-                if (_licenseManager.CurrentStatus == Services.LicenseStatus.Trial)
+                // After the await this may be off the UI thread.
+                MainThread.BeginInvokeOnMainThread(async () =>
                 {
-                    // After the await this may be off the UI thread.
-                    MainThread.BeginInvokeOnMainThread(async () =>
+                    // Check if welcome page is needed
+                    if (_licenseManager.CurrentStatus == Services.LicenseStatus.Trial)
                     {
                         // The "//" absolute route replaces the home page rather than pushing onto
                         // it.
                         await Shell.Current.GoToAsync("//WelcomeActivation");
-                    });
-                }
+                    }
+                    // The disclaimer gates every start. It is pushed once the start page is
+                    // settled, because that navigation pops modal pages.
+                    await Shell.Current.Navigation.PushModalAsync(new Pages.DisclaimerPage());
+                });
             }
             catch (Exception ex)
             {
