@@ -114,11 +114,12 @@ namespace Pelnetra.Calculators.Maui
 
                     if (response != null)
                     {
-                        // The response goes into a single-quoted JavaScript string literal. Single
-                        // quotes are escaped so they don't end the literal early, carriage returns
-                        // are dropped, and newlines become \n escapes so the call stays on one
-                        // line.
-                        string safeJson = response.Replace("\r", "").Replace("\n", "\\n").Replace("'", "\\'");
+                        // The response goes into a single-quoted JavaScript string literal.
+                        // Backslashes are escaped first, so the JSON's own escapes survive the
+                        // literal. Single quotes are escaped so they don't end the literal early,
+                        // carriage returns are dropped, and newlines become \n escapes so the call
+                        // stays on one line.
+                        string safeJson = response.Replace("\\", "\\\\").Replace("\r", "").Replace("\n", "\\n").Replace("'", "\\'");
 
                         // UI control calls are marshalled to the main thread, because this code
                         // runs after an await.
