@@ -15,7 +15,7 @@ namespace Pelnetra.Calculators.Maui.Pages
         private string _couponCode = "";
 
         // API URL configuration
-        private const string ApiBaseUrl = "https://api.calculator.example";
+        private static readonly string ApiBaseUrl = Environment.GetEnvironmentVariable("PELNETRA_API_URL") ?? "https://api.calculator.example";
 
         public SubscriptionPage(LicenseManager licenseManager)
         {
