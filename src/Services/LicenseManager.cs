@@ -56,8 +56,10 @@ public class LicenseManager
 
     public async Task InitializeAsync()
     {
-        // Read off the UI thread: App starts this from its constructor, before its window exists.
-        LicenseKey = await Task.Run(() => File.Exists(KeyFile) ? File.ReadAllText(KeyFile).Trim() : null);
+        // App starts this from its constructor, before its window exists. Yielding first makes the
+        // rest, and App's navigation after it, run once the window is there.
+        await Task.Yield();
+        LicenseKey = File.Exists(KeyFile) ? (await File.ReadAllTextAsync(KeyFile)).Trim() : null;
         if (LicenseKey == null)
         {
             SetStatus(LicenseStatus.Trial);
