@@ -41,7 +41,7 @@ public class ChromiumWebViewHandler : ViewHandler<IWebView, object>, IWebViewDel
 
     protected override void DisconnectHandler(object platformView)
     {
-        _chromium?.Kill(true);
+        _chromium?.StandardInput.Close();
         base.DisconnectHandler(platformView);
     }
 
@@ -86,20 +86,17 @@ public class ChromiumWebViewHandler : ViewHandler<IWebView, object>, IWebViewDel
     private async Task StartAsync()
     {
         var profile = Directory.CreateTempSubdirectory("webview-").FullName;
-        var headless = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) ? "--headless " : "";
-        var chromium = Process.Start(new ProcessStartInfo("chromium",
-            $"{headless}--no-sandbox --disable-gpu --no-first-run --disable-background-networking " +
-            $"--disable-component-update --disable-sync --remote-debugging-port=0 --user-data-dir={profile} about:blank")
-        {
-            RedirectStandardError = true
-        })!;
-        chromium.BeginErrorReadLine();
-        _chromium = chromium;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => chromium.Kill(true);
+        // Chromium runs under a shell that ends it once its input closes: on DisconnectHandler, or
+        // when this process ends in any way.
+        List<string> arguments = ["-c", "chromium \"$@\" > /dev/null 2>&1 & read -r _; kill $!", "chromium",
+            "--no-sandbox", "--disable-gpu", "--no-first-run", "--disable-background-networking",
+            "--disable-component-update", "--disable-sync", "--remote-debugging-port=0", $"--user-data-dir={profile}"];
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) arguments.Add("--headless");
+        _chromium = Process.Start(new ProcessStartInfo("bash", [.. arguments, "about:blank"]) { RedirectStandardInput = true });
 
         // Chromium writes the port it chose on the first line of this file.
         var portFile = Path.Combine(profile, "DevToolsActivePort");
-        while (!File.Exists(portFile) || File.ReadAllLines(portFile).Length < 2) await Task.Delay(100);
+        while ((!File.Exists(portFile) || File.ReadAllLines(portFile).Length < 2) && !_chromium!.HasExited) await Task.Delay(100);
         using var http = new HttpClient();
         var targets = await http.GetFromJsonAsync<JsonElement>($"http://127.0.0.1:{File.ReadAllLines(portFile)[0]}/json/list");
         var page = targets.EnumerateArray().First(t => t.GetProperty("type").GetString() == "page");

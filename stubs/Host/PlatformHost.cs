@@ -271,15 +271,13 @@ public class PlatformHost : SynchronizationContext, IDispatcher, IDispatcherProv
 
     private async Task<string> AskAsync(string title, string? message, params string?[] choices)
     {
-        var options = string.Join(" | ", choices.Where(c => c != null));
-        _output.WriteLine($"[dialog] {title}\n  {message}\n  answer one of: {options}");
-        if (Answers.TryDequeue(out var answer))
-        {
-            _output.WriteLine($"  > {answer}");
-            return answer;
-        }
-        _question = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        return await _question.Task;
+        var question = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var answered = Answers.TryDequeue(out var answer);
+        if (!answered) _question = question;
+        _output.WriteLine($"[dialog] {title}\n  {message}\n  answer one of: {string.Join(" | ", choices.Where(c => c != null))}");
+        if (!answered) return await question.Task;
+        _output.WriteLine($"  > {answer}");
+        return answer!;
     }
 
     private async Task<bool> AlertAsync(Page page, AlertArguments alert) =>
