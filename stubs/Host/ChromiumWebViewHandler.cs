@@ -90,7 +90,7 @@ public class ChromiumWebViewHandler : ViewHandler<IWebView, object>, IWebViewDel
         // when this process ends in any way.
         List<string> arguments = ["-c", "chromium \"$@\" > /dev/null 2>&1 & read -r _; kill $!", "chromium",
             "--no-sandbox", "--disable-gpu", "--no-first-run", "--disable-background-networking",
-            "--disable-component-update", "--disable-sync", "--remote-debugging-port=0", $"--user-data-dir={profile}"];
+            "--disable-component-update", "--disable-sync", "--test-type", "--remote-debugging-port=0", $"--user-data-dir={profile}"];
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) arguments.Add("--headless");
         _chromium = Process.Start(new ProcessStartInfo("bash", [.. arguments, "about:blank"]) { RedirectStandardInput = true });
 
