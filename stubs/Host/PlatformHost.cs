@@ -45,7 +45,7 @@ public class PlatformHost : SynchronizationContext, IDispatcher, IDispatcherProv
     public Task Closed => _closed.Task;
     public List<string> OpenedUris { get; } = new();
 
-    /// <summary>Answers for the next dialogs; when none is left, the dialog waits for Answer.</summary>
+    /// <summary>Answers for the next dialogs; when none is left, a dialog takes the next line given to Execute.</summary>
     public ConcurrentQueue<string> Answers { get; } = new();
 
     private static void SetDefault(Type type, string setter, object implementation) =>
@@ -116,9 +116,9 @@ public class PlatformHost : SynchronizationContext, IDispatcher, IDispatcherProv
         _closed = new TaskCompletionSource();
         _context = new MauiContext(new HostServices(mauiApp.Services, this));
         var application = mauiApp.Services.GetRequiredService<IApplication>();
+        // Application.Quit sends "Terminate" to the application's handler.
         application.Handler = WithContext(new PlainHandler<IApplication>(new CommandMapper<IApplication, PlainHandler<IApplication>>
         {
-            [nameof(IApplication.CloseWindow)] = (_, _, _) => Close(),
             ["Terminate"] = (_, _, _) => Close()
         }));
 
