@@ -86,9 +86,9 @@ public class ChromiumWebViewHandler : ViewHandler<IWebView, object>, IWebViewDel
     private async Task StartAsync()
     {
         var profile = Directory.CreateTempSubdirectory("webview-").FullName;
-        // Chromium runs under a shell that ends it once its input closes: on DisconnectHandler, or
-        // when this process ends in any way.
-        List<string> arguments = ["-c", "chromium \"$@\" > /dev/null 2>&1 & read -r _; kill $!", "chromium",
+        // Chromium runs under a shell that ends it, and removes its profile, once its input closes:
+        // on DisconnectHandler, or when this process ends in any way.
+        List<string> arguments = ["-c", "chromium \"$@\" > /dev/null 2>&1 & read -r _; kill $!; wait $!; rm -rf \"$0\"", profile,
             "--no-sandbox", "--disable-gpu", "--no-first-run", "--disable-background-networking",
             "--disable-component-update", "--disable-sync", "--test-type", "--remote-debugging-port=0", $"--user-data-dir={profile}"];
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) arguments.Add("--headless");
