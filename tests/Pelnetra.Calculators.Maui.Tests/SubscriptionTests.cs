@@ -20,6 +20,11 @@ public class SubscriptionTests
         Host.Execute($"click {button}");
         await WaitFor(() => Host.PageInView is WelcomeActivationPage);
         Assert.Equal(opened + 1, Host.OpenedUris.Count);
+        return await LastCheckoutPage();
+    }
+
+    private static async Task<string> LastCheckoutPage()
+    {
         using var http = new HttpClient();
         return await http.GetStringAsync(Host.OpenedUris[^1]);
     }
@@ -51,8 +56,7 @@ public class SubscriptionTests
         await WaitFor(() => Host.PageInView is WelcomeActivationPage);
         var dialogs = Output.ToString()[mark..];
         Assert.True(dialogs.IndexOf("[browser] opened") < dialogs.IndexOf("[dialog] Opening Stripe Checkout"));
-        using var http = new HttpClient();
-        var checkout = await http.GetStringAsync(Host.OpenedUris[^1]);
+        var checkout = await LastCheckoutPage();
         Assert.Contains("Plan: Team, yearly; coupon: BCABD2026.", checkout);
         Assert.Contains("No payment was taken", checkout);
     }
@@ -68,14 +72,17 @@ public class SubscriptionTests
         await ApplyCoupon("BCABD2026", "BCABD2026 is only valid for yearly plans");
         await ApplyCoupon(" freetrial ", "✓ 100% off first month applied!");
 
+        // Switching period drops the accepted coupon.
         Host.Execute("click Yearly (Save 17%)");
         await WaitForText("$35/year");
         Assert.DoesNotContain("100% off", await Run(Host.Render));
-        await ApplyCoupon("FREETRIAL", "FREETRIAL is only valid for monthly plans");
         Assert.Contains("Plan: Starter, yearly; coupon: none.", await CheckoutPageText("Get Starter"));
 
         Host.Execute("click Purchase Subscription");
         await WaitFor(() => Host.PageInView is SubscriptionPage);
+        Host.Execute("click Yearly (Save 17%)");
+        await ApplyCoupon("FREETRIAL", "FREETRIAL is only valid for monthly plans");
+        Host.Execute("click Monthly");
         await ApplyCoupon("FREETRIAL", "✓ 100% off first month applied!");
         Assert.Contains("Plan: Business, monthly; coupon: FREETRIAL.", await CheckoutPageText("Get Business"));
     }
