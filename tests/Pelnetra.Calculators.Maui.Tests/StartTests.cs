@@ -34,8 +34,8 @@ public class StartTests
     [Fact]
     public async Task ClosingTheWindow_ReleasesTheSeatOfTheKeptKey()
     {
-        await StartAsync("LIC-KEPT", (200, """{"status":"Active","tier":"Starter","currentSeats":1,"maxSeats":1}"""));
-        await WaitForText("Starter Plan");
+        await StartAsync("LIC-KEPT");
+        await WaitForText("Invalid License");
 
         Host.Execute("quit");
 

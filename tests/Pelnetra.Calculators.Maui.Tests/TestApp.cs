@@ -14,7 +14,8 @@ namespace Pelnetra.Calculators.Maui.Tests;
 
 /// <summary>
 /// The app as the platform stand-in runs it, against the service stand-in on 127.0.0.1. A test may
-/// set the licence service's answer (LicenseAnswer); LicenseRequests lists the licence calls made.
+/// pick which refusal the licence service answers (LicenseAnswer: Invalid, Expired, SeatsExceeded
+/// or a failure), never an acceptance; LicenseRequests lists the licence calls made.
 /// </summary>
 public static class TestApp
 {
@@ -47,7 +48,7 @@ public static class TestApp
 
     /// <summary>
     /// Starts the app with empty app data (but the kept key, if given) and the given licence
-    /// answer, and agrees to the disclaimer unless told not to.
+    /// refusal, and agrees to the disclaimer unless told not to.
     /// </summary>
     public static async Task<MauiApp> StartAsync(string? keptKey = null, (int, string)? licenseAnswer = null, bool agree = true)
     {
