@@ -51,7 +51,14 @@ public class ChromiumWebViewHandler : ViewHandler<IWebView, object>, IWebViewDel
     public async void LoadUrl(string? url)
     {
         _url = url ?? "about:blank";
-        await CallAsync("Page.navigate", new { url = _url });
+        try
+        {
+            await CallAsync("Page.navigate", new { url = _url });
+        }
+        catch when (((IElementHandler)this).VirtualView == null)
+        {
+            // The page left the view while Chromium started, and DisconnectHandler ended it.
+        }
     }
 
     private async void Evaluate(EvaluateJavaScriptAsyncRequest request)

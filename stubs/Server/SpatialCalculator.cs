@@ -4,7 +4,10 @@
 // No code figure was found for these fields, and this is what it answers there:
 // - NonSprinkler.IsEgressException: false;
 // - CombustibleOverride: IsEligibleForOverride false, MaxFaceArea 0;
-// - Construction (9.10.15.5, Table 9.10.14.5.-A): the ratings and cladding of the README's summary.
+// - Construction (9.10.15.5, Table 9.10.14.5.-A): no copy of the code text was found either, so the
+//   ratings and cladding in Calculate are an unconfirmed reading of those articles: houses by the
+//   limiting distance (under 1.2 m: 45 min and noncombustible cladding), other buildings by five
+//   bands of the % of openings allowed (up to 10, 25, 50, under 100, and 100).
 using Pelnetra.Calculators.Maui.Models;
 
 namespace Stubs.Server;
