@@ -93,9 +93,11 @@ public class ChromiumWebViewHandler : ViewHandler<IWebView, object>, IWebViewDel
     private async Task StartAsync()
     {
         var profile = Directory.CreateTempSubdirectory("webview-").FullName;
-        // Chromium runs under a shell that ends it, and removes its profile, once its input closes:
-        // on DisconnectHandler, or when this process ends in any way.
-        List<string> arguments = ["-c", "chromium \"$@\" > /dev/null 2>&1 & read -r _; kill $!; wait $!; rm -rf \"$0\"", profile,
+        // Chromium runs in its own session under a shell that ends it once its input closes: on
+        // DisconnectHandler, or when this process ends in any way (the shell outlives a Ctrl-C).
+        // The shell removes the profile when the last of Chromium's helpers has ended too.
+        List<string> arguments = ["-c", "trap '' INT; setsid chromium \"$@\" > /dev/null 2>&1 & read -r _; kill $!; wait $!; " +
+            "while kill -0 -$! 2> /dev/null; do sleep 0.1; done; rm -rf \"$0\"", profile,
             "--no-sandbox", "--disable-gpu", "--no-first-run", "--disable-background-networking",
             "--disable-component-update", "--disable-sync", "--test-type", "--remote-debugging-port=0", $"--user-data-dir={profile}"];
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) arguments.Add("--headless");
