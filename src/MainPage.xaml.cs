@@ -109,8 +109,8 @@ namespace Pelnetra.Calculators.Maui
 
                 if (!string.IsNullOrEmpty(dataParam))
                 {
-                    var jsonMessage = WebUtility.UrlDecode(dataParam);
-                    var response = await _bridge.HandleMessageAsync(jsonMessage);
+                    // ParseQueryString has already decoded the value, so it is passed on as it is.
+                    var response = await _bridge.HandleMessageAsync(dataParam);
 
                     if (response != null)
                     {
@@ -199,14 +199,19 @@ namespace Pelnetra.Calculators.Maui
 
                 foreach (var file in Directory.GetFiles(projectsDir, "*.json"))
                 {
-                    var json = await File.ReadAllTextAsync(file);
-                    string projectName = Path.GetFileNameWithoutExtension(file);
-                    var projectData = System.Text.Json.JsonSerializer.Deserialize<object>(json);
-                    // A file containing only the JSON literal null is left out of the list.
-                    if (projectData != null)
+                    // A file that can't be read or parsed is left out, and the others still load.
+                    try
                     {
-                        projects[projectName] = projectData;
+                        var json = await File.ReadAllTextAsync(file);
+                        string projectName = Path.GetFileNameWithoutExtension(file);
+                        var projectData = System.Text.Json.JsonSerializer.Deserialize<object>(json);
+                        // A file containing only the JSON literal null is left out of the list.
+                        if (projectData != null)
+                        {
+                            projects[projectName] = projectData;
+                        }
                     }
+                    catch (Exception ex) { }
                 }
 
                 var message = System.Text.Json.JsonSerializer.Serialize(new { type = "PROJECT_LIST", projects });

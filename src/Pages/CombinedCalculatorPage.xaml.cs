@@ -155,11 +155,9 @@ public partial class CombinedCalculatorPage : ContentPage
             
             if (!string.IsNullOrEmpty(jsonQuery))
             {
-                // 1. Dekódovanie (Z URL Encoded na String)
-                var rawJson = System.Net.WebUtility.UrlDecode(jsonQuery);
-
                 // Spracovanie bridge
-                var response = await _bridge.HandleMessageAsync(rawJson);
+                // ParseQueryString has already decoded the value, so it is passed on as it is.
+                var response = await _bridge.HandleMessageAsync(jsonQuery);
 
                 // The reply goes inside a single-quoted JS string. Backslashes must be escaped
                 // first, or the backslashes added by the later replacements would be doubled.

@@ -158,13 +158,17 @@ public class WebViewBridge
                 var files = Directory.GetFiles(directoryPath, "*.json");
                 foreach (var f in files)
                 {
-                    var content = File.ReadAllText(f);
-                    var fileName = Path.GetFileNameWithoutExtension(f);
-                    
-                    using var doc = JsonDocument.Parse(content);
-                    // Clone is required because doc is disposed after each iteration. A single
-                    // unparsable file turns the whole reply into an ERROR.
-                    projects.Add(fileName, doc.RootElement.Clone());
+                    // A file that can't be read or parsed is left out, and the others are listed.
+                    try
+                    {
+                        var content = File.ReadAllText(f);
+                        var fileName = Path.GetFileNameWithoutExtension(f);
+                        
+                        using var doc = JsonDocument.Parse(content);
+                        // Clone is required because doc is disposed after each iteration.
+                        projects.Add(fileName, doc.RootElement.Clone());
+                    }
+                    catch (Exception ex) { }
                 }
             }
             

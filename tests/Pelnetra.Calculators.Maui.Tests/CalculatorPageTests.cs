@@ -16,6 +16,7 @@ public class CalculatorPageTests
              "walls":[{"width":"12","height":"5","openings":"6","distance":"3","interpolate":true},
                       {"width":"4","height":"","openings":"1","distance":"2","interpolate":false}]}
             """);
+        File.WriteAllText(Path.Combine(AppData, "Projects", "Broken.json"), """{"info":""");
         var page = await Run(() => app.Services.GetRequiredService<MainPage>());
         await Host.RunAsync(() => Host.ShowAsync(page));
         var webView = (WebView)page.FindByName("CalculatorWebView");
@@ -46,8 +47,8 @@ public class CalculatorPageTests
         await WaitForPage("document.querySelectorAll('[data-field=openings]')[1].value = '1'; byId('calculate').click() || true");
         await WaitForPage("CombinedApp.walls.every(w => w.results.querySelectorAll('table').length == 3) && byId('message').textContent == ''");
 
-        await WaitForPage("byId('name').value = 'Copy'; byId('saveProject').click() || true");
-        await WaitForPage("""'Copy' in CombinedApp.projects && CombinedApp.projects.Copy.info.projLocation == 'Lot "7" C:\\x'""");
+        await WaitForPage("byId('name').value = 'Copy+1 5%25'; byId('saveProject').click() || true");
+        await WaitForPage("""'Copy+1 5%25' in CombinedApp.projects && CombinedApp.projects['Copy+1 5%25'].info.projLocation == 'Lot "7" C:\\x'""");
 
         await WaitForPage("byId('deleteAll').click(); byId('confirmDeleteAllYes').click() || true");
         await WaitForPage("Object.keys(CombinedApp.projects).length == 0");
