@@ -1,6 +1,5 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
-using System.Net;
 using System.Text;
 using System.Web;
 using Pelnetra.Calculators.Maui.Services;

@@ -148,8 +148,7 @@ public partial class CombinedCalculatorPage : ContentPage
 
         try 
         {
-            var urlStr = e.Url;
-            var uri = new Uri(urlStr);
+            var uri = new Uri(e.Url);
             var query = System.Web.HttpUtility.ParseQueryString(uri.Query);
             var jsonQuery = query["data"];
             

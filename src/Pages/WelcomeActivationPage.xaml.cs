@@ -33,7 +33,6 @@ public partial class WelcomeActivationPage : ContentPage
 
     private async void OnRetrieveLicenseClicked(object sender, EventArgs e)
     {
-        var retrievePage = new LicenseActivationPage(_licenseManager);
-        await Navigation.PushAsync(retrievePage);
+        await Navigation.PushAsync(new LicenseActivationPage(_licenseManager));
     }
 }
